@@ -1,0 +1,287 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Gravata4W;
+using NAudio.Wave;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Testes
+{
+    /// <summary>A temporary data folder, sample devices and the server stand-in on a free port.</summary>
+    internal class Ambiente : IDisposable
+    {
+        public readonly string Pasta = Path.Combine(Path.GetTempPath(), "gravata4w-" + Guid.NewGuid().ToString("N"));
+        public readonly string Url;
+        public Servidor.Servidor Srv;
+
+        public Ambiente()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            Url = "http://localhost:" + ((IPEndPoint)l.LocalEndpoint).Port + "/";
+            l.Stop();
+            Config.Pasta = Path.Combine(Pasta, "dados");
+            Config.PastaCopias = Path.Combine(Pasta, "copias");
+            Environment.SetEnvironmentVariable("APARELHOS", Path.Combine(Pasta, "aparelhos"));
+            Tom("captura/Microfone.wav", new WaveFormat(16000, 16, 1), 0.5f);
+            Tom("saida/Alto-falantes.wav", new WaveFormat(44100, 16, 2), 0.25f);
+            Ligar();
+        }
+
+        public void Ligar(string dados = "srv")
+        {
+            Srv = new Servidor.Servidor(Url, Path.Combine(Pasta, dados), Path.Combine(Pasta, "downloads"));
+            Srv.Iniciar();
+        }
+
+        public string Codigo() { using (var w = new WebClient()) return w.DownloadString(Url + "codigo?nome=Ana&email=ana@exemplo.br"); }
+
+        public Api Pareada()
+        {
+            var r = new Api(Url, null).Json("desktop.php", "parear", Api.D("codigo", Codigo(), "maquina", "pc"));
+            return new Api(Url, (string)r["token"]);
+        }
+
+        public string Iniciar(Api api)
+        {
+            return (string)api.Json("online.php", "iniciar", Api.D("titulo", "T", "saida", "desktop", "diag", Api.D(), "decidir", true))["id"];
+        }
+
+        /// <summary>A one-second sample device: a 440 Hz tone of that amplitude in every channel.</summary>
+        public void Tom(string nome, WaveFormat f, float amp)
+        {
+            string arq = Path.Combine(Pasta, "aparelhos", nome);
+            Directory.CreateDirectory(Path.GetDirectoryName(arq));
+            using (var w = new WaveFileWriter(arq, f))
+                for (int i = 0; i < f.SampleRate; i++)
+                    for (int c = 0; c < f.Channels; c++) w.WriteSample(amp * (float)Math.Sin(2 * Math.PI * 440 * i / f.SampleRate));
+        }
+
+        public static void Esperar(Func<bool> cond, int ms = 15000)
+        {
+            var t = Stopwatch.StartNew();
+            while (!cond()) { Assert.True(t.ElapsedMilliseconds < ms, "tempo esgotado"); Thread.Sleep(50); }
+        }
+
+        public void Dispose()
+        {
+            Srv.Parar();
+            try { Directory.Delete(Pasta, true); } catch { }
+        }
+    }
+
+    public class Testes : IDisposable
+    {
+        readonly Ambiente amb = new Ambiente();
+        public void Dispose() { amb.Dispose(); }
+
+        static float Rms(float[] x) { return (float)Math.Sqrt(x.Average(v => v * v)); }
+
+        static void Canais(string wav, out float[] esq, out float[] dir)
+        {
+            var l = new List<float>(); var r = new List<float>();
+            using (var f = new WaveFileReader(wav))
+            {
+                Assert.Equal(new WaveFormat(16000, 16, 2), f.WaveFormat);
+                float[] q;
+                while ((q = f.ReadNextSampleFrame()) != null) { l.Add(q[0]); r.Add(q[1]); }
+            }
+            esq = l.ToArray(); dir = r.ToArray();
+        }
+
+        [Fact]
+        public void Pareamento_e_sessao()
+        {
+            string cod = amb.Codigo();
+            Assert.Matches("^[A-Z0-9]{4}-[A-Z0-9]{4}$", cod);
+            var r = new Api(amb.Url, null).Json("desktop.php", "parear", Api.D("codigo", " " + cod.Replace("-", "").ToLower(), "maquina", "pc"));
+            Assert.Equal("Ana", r["nome"]);
+            Assert.Equal("ana@exemplo.br", r["email"]);
+            var usado = Assert.Throws<ApiErro>(() => new Api(amb.Url, null).Json("desktop.php", "parear", Api.D("codigo", cod, "maquina", "pc")));
+            Assert.Equal(400, usado.Status);
+            Assert.NotEmpty(usado.Message);
+
+            var api = new Api(amb.Url, (string)r["token"]);
+            amb.Srv.Parar();
+            Assert.IsNotType<ApiErro>(Record.Exception(() => api.Json("desktop.php", "eu", null)));
+            amb.Ligar();                               // a restart keeps the token
+            Assert.Equal("Ana", api.Json("desktop.php", "eu", null)["nome"]);
+            amb.Srv.Parar();
+            amb.Ligar("outro");                        // a server that never knew it
+            Assert.Equal(401, Assert.Throws<ApiErro>(() => api.Json("desktop.php", "eu", null)).Status);
+        }
+
+        [Fact]
+        public void Gravacao_sobe_em_pedacos_e_vira_reuniao()
+        {
+            var api = amb.Pareada();
+            string id = amb.Iniciar(api);
+            var fila = new BlockingCollection<Pedaco>();
+            var envio = new Envio(api, id, fila, true);
+            var m = new Motor();
+            m.Iniciar("", "", "", "");
+            Assert.Equal("Microfone", m.Nome0);
+            Assert.Equal("Alto-falantes", m.Nome1);
+            string copia = Path.Combine(Config.PastaCopias, "c.wav");
+            m.Gravar(fila, copia);
+            Ambiente.Esperar(() => Interlocked.Read(ref m.Quadros) >= 55);
+            m.Parar();
+            long q = m.Quadros;
+            Thread.Sleep(300);
+            Assert.Equal(q, m.Quadros);
+            Assert.False(m.Gravando);
+            Ambiente.Esperar(() => envio.Acabou);
+            m.Sair();
+            Assert.Null(envio.Fatal);
+            Assert.Equal(q, envio.Confirmados);
+
+            Canais(copia, out var esq, out var dir);
+            Assert.Equal(q * 1600, esq.Length);
+            Assert.InRange(Rms(esq.Skip(8000).ToArray()), 0.3f, 0.4f);    // the microphone, 0.5 peak
+            Assert.InRange(Rms(dir.Skip(8000).ToArray()), 0.15f, 0.2f);   // the meeting, 0.25 peak
+            Assert.Equal(File.ReadAllBytes(copia).Skip(46), File.ReadAllBytes(Path.Combine(amb.Pasta, "srv", id + ".wav")).Skip(44));
+
+            var r = api.Json("online.php", "enviar", Api.D("id", id, "gravado_em", Pendente.Agora(), "gravado_fim", Pendente.Agora(), "enviado_em", Pendente.Agora()));
+            Assert.False((bool)r["vazia"]);
+            Assert.NotEmpty((string)r["rel"]);
+            Assert.Equal(410, Assert.Throws<ApiErro>(() => api.Json("online.php", "enviar", Api.D("id", id))).Status);
+        }
+
+        static Pedaco P(int n) { return new Pedaco { N = n, Quadros = 50, Dados = new byte[50 * 6400] }; }
+
+        [Fact]
+        public void Sem_rede_espera_e_sobe_quando_volta()
+        {
+            var api = amb.Pareada();
+            string id = amb.Iniciar(api);
+            amb.Srv.Parar();
+            var fila = new BlockingCollection<Pedaco> { P(0), P(1) };
+            var envio = new Envio(api, id, fila, true);
+            Ambiente.Esperar(() => envio.Aviso != null);
+            Assert.Equal(2, envio.NaFila);
+            amb.Ligar();
+            fila.Add(P(1));                            // the same chunk twice is kept once
+            fila.CompleteAdding();
+            Ambiente.Esperar(() => envio.Acabou);
+            Assert.Null(envio.Aviso);
+            Assert.Null(envio.Fatal);
+            Assert.Equal(100, envio.Confirmados);
+        }
+
+        [Fact]
+        public void Envio_recusado_vazio_e_descartado()
+        {
+            var api = amb.Pareada();
+            var fila = new BlockingCollection<Pedaco> { P(0), P(1) };
+            var recusado = new Envio(api, "nao-existe", fila, true);
+            Ambiente.Esperar(() => recusado.Acabou);
+            Assert.Equal(410, recusado.StatusFatal);
+            Assert.NotNull(recusado.Fatal);
+            Assert.Equal(1, fila.Count);               // nothing more was sent
+
+            var vazia = new BlockingCollection<Pedaco>();
+            vazia.CompleteAdding();
+            var e = new Envio(api, amb.Iniciar(api), vazia, true);
+            Ambiente.Esperar(() => e.Acabou);
+            Assert.True(e.Vazia);
+
+            string id = amb.Iniciar(api);
+            var resto = new BlockingCollection<Pedaco> { P(0) };
+            var d = new Envio(api, id, resto, true) { Descartar = true };
+            resto.CompleteAdding();
+            Ambiente.Esperar(() => d.Acabou);
+            Assert.True(d.Descartada);
+            Assert.Equal(410, Assert.Throws<ApiErro>(() => api.Json("online.php", "enviar", Api.D("id", id))).Status);
+        }
+
+        [Fact]
+        public void Microfone_mudo_desligado_e_de_volta()
+        {
+            amb.Tom("captura/Zero.wav", new WaveFormat(48000, 16, 2), 0);
+            var mics = Som.Listar(1);
+            Assert.Equal(new[] { "Microfone", "Zero" }, mics.Select(d => d.Nome));
+            var m = new Motor();
+            m.Iniciar(mics[1].Id, "", mics[1].Nome, "");
+            try
+            {
+                Assert.Equal("Zero", m.Nome0);
+                Ambiente.Esperar(() => m.Morto0 >= 20);
+                string zero = Path.Combine(amb.Pasta, "aparelhos", "captura", "Zero.wav");
+                File.Move(zero, zero + ".fora");
+                Ambiente.Esperar(() => m.Falta0 == "Zero" && m.Nome0 == "Microfone");
+                Ambiente.Esperar(() => m.Morto0 == 0 && m.N0 > 90);
+                File.Move(zero + ".fora", zero);
+                Ambiente.Esperar(() => m.Falta0 == null && m.Nome0 == "Zero");
+
+                m.TrocarReuniao("sumiu", "Fone");      // a missing output: every output
+                Ambiente.Esperar(() => m.Nome1 == "Alto-falantes" && m.Erro1 == null);
+            }
+            finally { m.Sair(); }
+        }
+
+        [Fact]
+        public void Pendentes_de_um_programa_que_acabou_voltam()
+        {
+            foreach (var e in new[] { "gravando", "subindo", "enviando", "descartando", "erro", "pendente" })
+                Pendentes.Lista.Add(new Pendente { Id = e, Estado = e, Copia = e + ".wav", Inicio = Pendente.Agora() });
+            Assert.DoesNotContain(Pendentes.Visiveis(), p => p.Id == "gravando");
+            Pendentes.Salvar();
+            Pendentes.Carregar();
+            Assert.Equal(new[] { "pendente", "pendente", "pendente", "pendente", "erro", "pendente" }, Pendentes.Lista.Select(p => p.Estado));
+            Assert.Equal(6, Pendentes.Visiveis().Count);
+            Assert.Contains("erro.wav", Pendentes.Copias());
+            Pendentes.Tirar(Pendentes.Lista[4]);
+            Pendentes.Carregar();
+            Assert.DoesNotContain("erro.wav", Pendentes.Copias());
+            Pendentes.Lista.Clear();
+        }
+
+        [Fact]
+        public void Atualizacao_baixa_so_versao_mais_nova()
+        {
+            string pasta = Path.Combine(amb.Pasta, "downloads");
+            Directory.CreateDirectory(pasta);
+            File.WriteAllBytes(Path.Combine(pasta, "Gravata4W.exe"), new byte[] { 1, 2, 3 });
+            var cfg = new Config { Servidor = amb.Url };
+            File.WriteAllText(Path.Combine(pasta, "versao.txt"), "2.0\n");
+            Assert.Null(Atualizacao.Baixar(cfg, out string v));
+            File.WriteAllText(Path.Combine(pasta, "versao.txt"), "2.1");
+            string exe = Atualizacao.Baixar(cfg, out v);
+            Assert.Equal("2.1", v);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(exe));
+        }
+
+        /// <summary>The program itself, run as a user runs it, with its own trial: it pairs, records,
+        /// concludes and sends.</summary>
+        [Fact]
+        public void Ensaio_do_programa_envia()
+        {
+            string raiz = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(raiz, "src", "Gravata4W.csproj"))) raiz = Path.GetDirectoryName(raiz);
+            string app = Path.Combine(amb.Pasta, "app");          // outside the checkout: installed
+            Directory.CreateDirectory(app);
+            foreach (var f in Directory.GetFiles(Path.Combine(raiz, "src", "bin", "Debug", "net48")))
+                File.Copy(f, Path.Combine(app, Path.GetFileName(f)));
+            string conf = Path.Combine(app, "Gravata4W.exe.config");
+            File.WriteAllText(conf, File.ReadAllText(conf).Replace("http://localhost:47310/", amb.Url));
+            var i = new ProcessStartInfo("mono", "\"" + Path.Combine(app, "Gravata4W.exe") + "\" --teste " + amb.Codigo() + " 3")
+                { UseShellExecute = false, WorkingDirectory = app };
+            i.EnvironmentVariables["HOME"] = Path.Combine(amb.Pasta, "casa");
+            i.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(amb.Pasta, "casa", ".config");
+            using (var p = Process.Start(i))
+                if (!p.WaitForExit(120000)) { p.Kill(); Assert.True(false, "o ensaio não terminou"); }
+            string res = Directory.GetFiles(Path.Combine(amb.Pasta, "casa"), "resultado.txt", SearchOption.AllDirectories).Single();
+            Assert.Contains("status=Enviada", File.ReadAllText(res));
+            Assert.Contains("mic=Microfone", File.ReadAllText(res));
+            Assert.Single(Directory.GetFiles(Path.Combine(amb.Pasta, "srv"), "*.wav"));
+        }
+    }
+}
