@@ -197,7 +197,7 @@ namespace Gravata4W
             // pairing.
             menu.Opening += (s, e) =>
             {
-                bool v = telaGravar.Visible;
+                bool v = tm.Enabled;        // telaGravar.Visible is false while the window is hidden
                 miRec.Text = estado == Estado.Gravando ? "Concluir a gravação"
                            : estado == Estado.Parado ? "Começar a gravar" : "Concluindo…";
                 miRec.Enabled = v && (estado == Estado.Parado || estado == Estado.Gravando);
