@@ -44,7 +44,11 @@ namespace Gravata4W
             Application.SetCompatibleTextRenderingDefault(false);
             var janela = new Janela(Config.Carregar());
             if (Type.GetType("Mono.Runtime") != null) AlinharLinks(janela);
-            Application.Run(janela);
+            // Not the main form: Mono ticks no timer until a main form has been shown, and with
+            // --bandeja it may never be. Closing it ends the program all the same.
+            janela.FormClosed += (s, e) => Application.ExitThread();
+            janela.Show();
+            Application.Run();
         }
 
         // Mono draws a LinkLabel aligned to the right as nothing, and it can't be clicked: such a link
