@@ -13,5 +13,7 @@ if ! curl -s -o /dev/null "${url}desktop/versao.txt"; then
   nohup mono stubs/servidor/bin/Debug/net48/Servidor.exe "$url" dados/servidor >>dados/servidor.log 2>&1 &
   for _ in $(seq 50); do curl -s -o /dev/null "${url}desktop/versao.txt" && break; sleep 0.2; done
 fi
-echo "Código de conexão: $(curl -s "${url}codigo?nome=Maria%20Souza&email=maria@exemplo.com.br")"
+codigo=$(curl -s "${url}codigo?nome=Maria%20Souza&email=maria@exemplo.com.br")
+echo "Código de conexão: $codigo"
+[ "$*" = --teste ] && set -- --teste "$codigo"    # the trial with this code
 exec mono src/bin/Debug/net48/Gravata4W.exe "$@"

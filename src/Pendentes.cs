@@ -86,7 +86,7 @@ namespace Gravata4W
         }
     }
 
-    /// <summary>One 40-unit row of the pending list.</summary>
+    /// <summary>One row of the pending list, in a 40-unit slot: 38 high, so two fill the 78-high list without scrolling.</summary>
     internal class LinhaPendente : Panel
     {
         public readonly Pendente P;
@@ -99,7 +99,7 @@ namespace Gravata4W
             P = p;
             BackColor = C.Painel;
             DoubleBuffered = true;
-            Size = new Size(largura, Programa.S(40));
+            Size = new Size(largura, Programa.S(38));
             int w = largura - Programa.S(172);
             var tit = new Label { Text = string.IsNullOrEmpty(p.Titulo) ? "Reunião sem título" : p.Titulo, Font = C.F(9, FontStyle.Bold),
                                   ForeColor = C.Tinta, AutoSize = false, AutoEllipsis = true, UseMnemonic = false };
