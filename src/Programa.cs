@@ -42,7 +42,12 @@ namespace Gravata4W
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            var janela = new Janela(Config.Carregar());
+            Rodar(new Janela(Config.Carregar()));
+        }
+
+        /// <summary>Runs the window on this thread until it closes.</summary>
+        internal static void Rodar(Janela janela)
+        {
             if (Type.GetType("Mono.Runtime") != null) AlinharLinks(janela);
             // Not the main form: Mono ticks no timer until a main form has been shown, and with
             // --bandeja it may never be. Closing it ends the program all the same.

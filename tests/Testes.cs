@@ -6,7 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Gravata4W;
 using NAudio.Wave;
 using Xunit;
@@ -44,10 +46,13 @@ namespace Testes
 
         public string Codigo() { using (var w = new WebClient()) return w.DownloadString(Url + "codigo?nome=Ana&email=ana@exemplo.br"); }
 
-        public Api Pareada()
+        public Api Pareada() { return new Api(Url, Token()); }
+
+        public string Token() { return (string)new Api(Url, null).Json("desktop.php", "parear", Api.D("codigo", Codigo(), "maquina", "pc"))["token"]; }
+
+        public Config Cfg(string token)
         {
-            var r = new Api(Url, null).Json("desktop.php", "parear", Api.D("codigo", Codigo(), "maquina", "pc"));
-            return new Api(Url, (string)r["token"]);
+            return new Config { Servidor = Url, App = Url + "app/", Token = token, Mic = "", MicNome = "", Saida = "", SaidaNome = "" };
         }
 
         public string Iniciar(Api api)
@@ -75,6 +80,32 @@ namespace Testes
         {
             Srv.Parar();
             try { Directory.Delete(Pasta, true); } catch { }
+        }
+    }
+
+    /// <summary>The window run as Programa runs it, on a thread of its own.</summary>
+    internal sealed class NaJanela : IDisposable
+    {
+        public Janela J;
+        readonly Thread linha;
+
+        public NaJanela(Config cfg)
+        {
+            linha = new Thread(() => Programa.Rodar(J = new Janela(cfg))) { IsBackground = true };
+            linha.SetApartmentState(ApartmentState.STA);
+            linha.Start();
+            Ambiente.Esperar(() => J != null && J.IsHandleCreated);
+        }
+
+        /// <summary>Runs f on the window's thread.</summary>
+        public T F<T>(Func<T> f) { return (T)J.Invoke(f); }
+
+        public T Campo<T>(string nome) { return F(() => (T)typeof(Janela).GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(J)); }
+
+        public void Dispose()
+        {
+            F(() => { typeof(Janela).GetField("sairDeVez", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(J, true); J.Close(); return 0; });
+            linha.Join(10000);
         }
     }
 
@@ -259,29 +290,80 @@ namespace Testes
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(exe));
         }
 
-        /// <summary>The program itself, run as a user runs it, with its own trial: it pairs, records,
-        /// concludes and sends.</summary>
+        /// <summary>Started in the tray, the menu records and concludes while the window stays hidden.</summary>
+        [Fact]
+        public void Pela_bandeja_grava_e_conclui_com_a_janela_escondida()
+        {
+            Programa.NaBandeja = true;
+            try
+            {
+                using (var n = new NaJanela(amb.Cfg(amb.Token())))
+                {
+                    var menu = n.Campo<NotifyIcon>("bandeja").ContextMenuStrip;
+                    var abrir = typeof(ToolStripDropDown).GetMethod("OnOpening", BindingFlags.NonPublic | BindingFlags.Instance);
+                    Func<string> rec = () => n.F(() => {
+                        abrir.Invoke(menu, new object[] { new System.ComponentModel.CancelEventArgs() });
+                        return menu.Items[0].Enabled ? menu.Items[0].Text : "";
+                    });
+                    Assert.Equal("Começar a gravar", rec());
+                    n.F(() => { menu.Items[0].PerformClick(); return 0; });
+                    Ambiente.Esperar(() => rec() == "Concluir a gravação");
+                    Thread.Sleep(1500);
+                    n.F(() => { menu.Items[0].PerformClick(); return 0; });
+                    Ambiente.Esperar(() => rec() == "Começar a gravar");
+                    Ambiente.Esperar(() => n.F(() => Pendentes.Visiveis().Count == 1 && Pendentes.Visiveis()[0].Estado == "pendente"));
+                    Assert.False(n.F(() => n.J.Visible));
+                    Assert.True(n.F(() => Pendentes.Visiveis()[0].Quadros) >= 10);
+                }
+            }
+            finally { Programa.NaBandeja = false; Pendentes.Lista.Clear(); }
+        }
+
+        /// <summary>The program installed (outside the checkout) in a folder of the test, with its own HOME.</summary>
+        Process Instalado(string args)
+        {
+            string raiz = Path.GetDirectoryName(typeof(Testes).Assembly.Location);
+            while (!File.Exists(Path.Combine(raiz, "src", "Gravata4W.csproj"))) raiz = Path.GetDirectoryName(raiz);
+            string app = Path.Combine(amb.Pasta, "app");
+            if (!Directory.Exists(app))
+            {
+                Directory.CreateDirectory(app);
+                foreach (var f in Directory.GetFiles(Path.Combine(raiz, "src", "bin", "Debug", "net48")))
+                    File.Copy(f, Path.Combine(app, Path.GetFileName(f)));
+                string conf = Path.Combine(app, "Gravata4W.exe.config");
+                File.WriteAllText(conf, File.ReadAllText(conf).Replace("http://localhost:47310/", amb.Url));
+            }
+            var i = new ProcessStartInfo("mono", "\"" + Path.Combine(app, "Gravata4W.exe") + "\" " + args) { UseShellExecute = false, WorkingDirectory = app };
+            i.EnvironmentVariables["HOME"] = Path.Combine(amb.Pasta, "casa");
+            i.EnvironmentVariables["XDG_CONFIG_HOME"] = Dados;
+            return Process.Start(i);
+        }
+
+        string Dados { get { return Path.Combine(amb.Pasta, "casa", ".config"); } }
+
+        /// <summary>Janela's own trial: it pairs, records, concludes and sends.</summary>
         [Fact]
         public void Ensaio_do_programa_envia()
         {
-            string raiz = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(raiz, "src", "Gravata4W.csproj"))) raiz = Path.GetDirectoryName(raiz);
-            string app = Path.Combine(amb.Pasta, "app");          // outside the checkout: installed
-            Directory.CreateDirectory(app);
-            foreach (var f in Directory.GetFiles(Path.Combine(raiz, "src", "bin", "Debug", "net48")))
-                File.Copy(f, Path.Combine(app, Path.GetFileName(f)));
-            string conf = Path.Combine(app, "Gravata4W.exe.config");
-            File.WriteAllText(conf, File.ReadAllText(conf).Replace("http://localhost:47310/", amb.Url));
-            var i = new ProcessStartInfo("mono", "\"" + Path.Combine(app, "Gravata4W.exe") + "\" --teste " + amb.Codigo() + " 3")
-                { UseShellExecute = false, WorkingDirectory = app };
-            i.EnvironmentVariables["HOME"] = Path.Combine(amb.Pasta, "casa");
-            i.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(amb.Pasta, "casa", ".config");
-            using (var p = Process.Start(i))
+            using (var p = Instalado("--teste " + amb.Codigo() + " 3"))
                 if (!p.WaitForExit(120000)) { p.Kill(); Assert.True(false, "o ensaio não terminou"); }
-            string res = Directory.GetFiles(Path.Combine(amb.Pasta, "casa"), "resultado.txt", SearchOption.AllDirectories).Single();
-            Assert.Contains("status=Enviada", File.ReadAllText(res));
-            Assert.Contains("mic=Microfone", File.ReadAllText(res));
+            string res = File.ReadAllText(Directory.GetFiles(Dados, "resultado.txt", SearchOption.AllDirectories).Single());
+            Assert.Contains("status=Enviada", res);
+            Assert.Contains("mic=Microfone", res);
             Assert.Single(Directory.GetFiles(Path.Combine(amb.Pasta, "srv"), "*.wav"));
+        }
+
+        [Fact]
+        public void Sessao_que_o_servidor_nao_conhece_volta_ao_pareamento()
+        {
+            string pasta = Path.Combine(Dados, "Gravata4W");
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(Path.Combine(pasta, "config.json"), "{\"Token\":\"desconhecido\",\"Nome\":\"Ana\"}");
+            File.WriteAllText(Path.Combine(pasta, "pendentes.json"), "[{\"Id\":\"a\",\"Estado\":\"pendente\"}]");
+            using (var p = Instalado(""))
+                try { Ambiente.Esperar(() => File.ReadAllText(Path.Combine(pasta, "config.json")).Contains("\"Token\":null"), 30000); }
+                finally { p.Kill(); }
+            Assert.Contains("\"Id\":\"a\"", File.ReadAllText(Path.Combine(pasta, "pendentes.json")));
         }
     }
 }

@@ -9,7 +9,7 @@ runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)/xunit.c
 casa=$(mktemp -d)
 trap 'rm -rf "$casa"' EXIT
 set +e
-HOME=$casa MONO_IOMAP=all xvfb-run -a mono "$runner" tests/bin/Debug/net48/Testes.dll -noshadow -parallel none | tee "$casa/saida"
+HOME=$casa MONO_IOMAP=all xvfb-run -a mono "$runner" tests/bin/Debug/net48/Testes.dll -noappdomain -parallel none | tee "$casa/saida"
 rc=${PIPESTATUS[0]}
 set -e
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$casa/saida" |

@@ -69,13 +69,15 @@ namespace Servidor
         public void Iniciar()
         {
             ouvinte.Start();
-            new Thread(() => {
-                while (ouvinte.IsListening)
-                {
-                    try { var c = ouvinte.GetContext(); ThreadPool.QueueUserWorkItem(_ => Atender(c)); }
-                    catch { }
-                }
-            }) { IsBackground = true }.Start();
+            ouvinte.BeginGetContext(Recebido, null);
+        }
+
+        void Recebido(IAsyncResult r)
+        {
+            HttpListenerContext c;
+            try { c = ouvinte.EndGetContext(r); } catch { return; }     // stopped
+            ouvinte.BeginGetContext(Recebido, null);
+            Atender(c);
         }
 
         public void Parar() { ouvinte.Close(); }
