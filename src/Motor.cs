@@ -164,9 +164,9 @@ namespace Gravata4W
 
         public void Sair()
         {
+            Parar();
             sair = true;
             linha?.Join(3000);
-            Parar();
         }
 
         void Rodar()
