@@ -314,6 +314,14 @@ namespace Testes
                     Ambiente.Esperar(() => n.F(() => Pendentes.Visiveis().Count == 1 && Pendentes.Visiveis()[0].Estado == "pendente"));
                     Assert.False(n.F(() => n.J.Visible));
                     Assert.True(n.F(() => Pendentes.Visiveis()[0].Quadros) >= 10);
+
+                    var inicio = (ToolStripMenuItem)menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Abrir junto com o Windows");
+                    foreach (bool esperado in new[] { true, false })
+                    {
+                        n.F(() => { inicio.PerformClick(); rec(); return 0; });
+                        Assert.Equal(esperado, n.F(() => inicio.Checked));
+                        Assert.Equal(esperado, Gravata4W.Programa.IniciaComWindows());
+                    }
                 }
             }
             finally { Programa.NaBandeja = false; Pendentes.Lista.Clear(); }
@@ -358,12 +366,40 @@ namespace Testes
         {
             string pasta = Path.Combine(Dados, "Gravata4W");
             Directory.CreateDirectory(pasta);
-            File.WriteAllText(Path.Combine(pasta, "config.json"), "{\"Token\":\"desconhecido\",\"Nome\":\"Ana\"}");
+            // the chosen microphone under an Id it no longer has: found again by its name
+            File.WriteAllText(Path.Combine(pasta, "config.json"), "{\"Token\":\"desconhecido\",\"Mic\":\"velho\",\"MicNome\":\"Microfone\"}");
             File.WriteAllText(Path.Combine(pasta, "pendentes.json"), "[{\"Id\":\"a\",\"Estado\":\"pendente\"}]");
             using (var p = Instalado(""))
                 try { Ambiente.Esperar(() => File.ReadAllText(Path.Combine(pasta, "config.json")).Contains("\"Token\":null"), 30000); }
                 finally { p.Kill(); }
             Assert.Contains("\"Id\":\"a\"", File.ReadAllText(Path.Combine(pasta, "pendentes.json")));
+            Assert.Contains("\"Mic\":\"" + Som.Listar(1)[0].Id + "\"", File.ReadAllText(Path.Combine(pasta, "config.json")));
         }
+
+        /// <summary>Installed and hidden in the tray, a newer version offered is swapped in and started.</summary>
+        [Fact]
+        public void Versao_nova_entra_no_lugar_e_reinicia()
+        {
+            string baixar = Path.Combine(amb.Pasta, "downloads"), novo = Path.Combine(baixar, "Gravata4W.exe");
+            Directory.CreateDirectory(baixar);
+            File.WriteAllText(Path.Combine(baixar, "versao.txt"), "2.1");
+            string pasta = Path.Combine(Dados, "Gravata4W");
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(Path.Combine(pasta, "config.json"), "{\"Token\":\"" + amb.Token() + "\"}");
+            var p = Instalado("--bandeja");
+            string app = Path.Combine(amb.Pasta, "app");
+            File.Copy(Path.Combine(app, "Gravata4W.exe"), novo);
+            File.AppendAllText(novo, "2.1");                     // other bytes, as a new build has
+            try
+            {
+                Ambiente.Esperar(() => p.HasExited, 40000);      // the first check comes 15 s after the start
+                Assert.Equal(File.ReadAllBytes(novo), File.ReadAllBytes(Path.Combine(app, "Gravata4W.exe")));
+                Assert.True(File.Exists(Path.Combine(app, "Gravata4W.exe.old")));
+                Ambiente.Esperar(() => Directory.GetDirectories("/proc").Any(d => Linha(d).Contains(app + "/Gravata4W.exe\0--bandeja")));
+            }
+            finally { Process.Start("pkill", "-f " + app).WaitForExit(); }
+        }
+
+        static string Linha(string proc) { try { return File.ReadAllText(Path.Combine(proc, "cmdline")); } catch { return ""; } }
     }
 }
