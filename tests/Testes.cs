@@ -216,7 +216,7 @@ namespace Testes
             Ambiente.Esperar(() => recusado.Acabou);
             Assert.Equal(410, recusado.StatusFatal);
             Assert.NotNull(recusado.Fatal);
-            Assert.Equal(1, fila.Count);               // nothing more was sent
+            Assert.Single(fila);               // nothing more was sent
 
             var vazia = new BlockingCollection<Pedaco>();
             vazia.CompleteAdding();
@@ -354,7 +354,7 @@ namespace Testes
         public void Ensaio_do_programa_envia()
         {
             using (var p = Instalado("--teste " + amb.Codigo() + " 3"))
-                if (!p.WaitForExit(120000)) { p.Kill(); Assert.True(false, "o ensaio não terminou"); }
+                if (!p.WaitForExit(120000)) { p.Kill(); Assert.Fail("o ensaio não terminou"); }
             string res = File.ReadAllText(Directory.GetFiles(Dados, "resultado.txt", SearchOption.AllDirectories).Single());
             Assert.Contains("status=Enviada", res);
             Assert.Contains("mic=Microfone", res);
