@@ -272,6 +272,13 @@ namespace Testes
             Pendentes.Tirar(Pendentes.Lista[4]);
             Pendentes.Carregar();
             Assert.DoesNotContain("erro.wav", Pendentes.Copias());
+
+            // copies: the newest ones and those still pending stay
+            var nomes = Enumerable.Range(1, 12).Select(d => Path.Combine(Config.PastaCopias, "2026-11-" + d.ToString("00") + "_100000_reuniao.wav")).ToList();
+            foreach (var f in nomes) File.WriteAllText(f, "");
+            Pendentes.Lista[0].Copia = nomes[0];
+            typeof(Janela).GetMethod("LimparCopias", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            Assert.Equal(nomes.Skip(3).Prepend(nomes[0]), Directory.GetFiles(Config.PastaCopias).OrderBy(f => f));
             Pendentes.Lista.Clear();
         }
 
@@ -297,7 +304,8 @@ namespace Testes
             Programa.NaBandeja = true;
             try
             {
-                using (var n = new NaJanela(amb.Cfg(amb.Token())))
+                var cfg = amb.Cfg(amb.Token());
+                using (var n = new NaJanela(cfg))
                 {
                     var menu = n.Campo<NotifyIcon>("bandeja").ContextMenuStrip;
                     var abrir = typeof(ToolStripDropDown).GetMethod("OnOpening", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -322,6 +330,17 @@ namespace Testes
                         Assert.Equal(esperado, n.F(() => inicio.Checked));
                         Assert.Equal(esperado, Gravata4W.Programa.IniciaComWindows());
                     }
+
+                    // the close button only hides, with the balloon once
+                    n.F(() => { n.J.Mostrar(); n.J.Close(); return 0; });
+                    Assert.False(n.F(() => n.J.Visible));
+                    Assert.True(n.Campo<bool>("avisouBandeja"));
+
+                    // disconnecting goes back to pairing and keeps the pending recording
+                    n.F(() => typeof(Janela).GetMethod("Desconectar", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(n.J, new object[] { null }));
+                    Assert.Null(cfg.Token);
+                    Assert.Equal("", rec());
+                    Assert.Single(Pendentes.Visiveis());
                 }
             }
             finally { Programa.NaBandeja = false; Pendentes.Lista.Clear(); }
