@@ -778,12 +778,12 @@ namespace Gravata4W
             // selects it and returns "x2". With no match, index 0 is selected and null returned.
             int i = -1;
             for (int k = 0; k < cb.Items.Count; k++) if (((Disp)cb.Items[k]).Id == (id ?? "")) { i = k; break; }
-            string por_nome = null;
+            string porNome = null;
             if (i < 0 && !string.IsNullOrEmpty(nome))
                 for (int k = 1; k < cb.Items.Count; k++)
-                    if (((Disp)cb.Items[k]).Nome == prefixo + nome) { i = k; por_nome = ((Disp)cb.Items[k]).Id; break; }
+                    if (((Disp)cb.Items[k]).Nome == prefixo + nome) { i = k; porNome = ((Disp)cb.Items[k]).Id; break; }
             cb.SelectedIndex = i < 0 ? 0 : i;
-            return por_nome;
+            return porNome;
         }
 
         void PintarConta()
@@ -942,9 +942,9 @@ namespace Gravata4W
         // A gravação em curso é levada pelo mesmo Envio (ele traz os pedaços da fila).
         void CuidarPendentes()
         {
-            // int_ records a 401 so the disconnect happens once, after every finished upload of
+            // sessaoAcabou records a 401 so the disconnect happens once, after every finished upload of
             // this tick has been settled and saved.
-            bool int_ = false;
+            bool sessaoAcabou = false;
             foreach (var p in Pendentes.Visiveis())
             {
                 var e = p.Envio;
@@ -980,7 +980,7 @@ namespace Gravata4W
                     {
                         p.Estado = "erro";
                         p.Msg = e.Fatal + " A gravação inteira está na cópia deste computador.";
-                        if (e.StatusFatal == 401) int_ = true;
+                        if (e.StatusFatal == 401) sessaoAcabou = true;
                     }
                     else { p.Estado = "pendente"; p.Msg = ""; }
                     Pendentes.Salvar();
@@ -990,7 +990,7 @@ namespace Gravata4W
                 }
             }
             AtualizarLista();
-            if (int_)
+            if (sessaoAcabou)
             {
                 Desconectar("Sua conexão com o Gravata4D acabou. As gravações pendentes continuam aqui; conecte de novo para enviá-las.");
                 return;
