@@ -558,7 +558,6 @@ namespace Gravata4W
             // unchanged.
             var fazer = new Api(cfg.Servidor, cfg.Token);
             ThreadPool.QueueUserWorkItem(_ => {
-                Action cair = null;
                 try
                 {
                     var r = fazer.Json("desktop.php", "eu", null);
@@ -572,8 +571,7 @@ namespace Gravata4W
                 }
                 catch (ApiErro ex) when (ex.Status == 401)
                 {
-                    if (cair == null) cair = () => { if (estado == Estado.Parado) Desconectar("Sua conexão com o Gravata4D acabou. Gere um código novo no navegador."); };
-                    BeginInvoke(cair);
+                    BeginInvoke(new Action(() => { if (estado == Estado.Parado) Desconectar("Sua conexão com o Gravata4D acabou. Gere um código novo no navegador."); }));
                 }
                 catch { }
             });
@@ -871,7 +869,7 @@ namespace Gravata4W
                     BeginInvoke(new Action(() => {
                         estado = Estado.Parado;
                         btRec.Ocupado = false; btRec.Invalidate();
-                        if (ex is ApiErro && ((ApiErro)ex).Status == 401) Desconectar("Sua conexão com o Gravata4D acabou. Gere um código novo no navegador.");
+                        if (ex is ApiErro erroApi && erroApi.Status == 401) Desconectar("Sua conexão com o Gravata4D acabou. Gere um código novo no navegador.");
                         else
                         {
                             status.ForeColor = C.Aviso;
@@ -1075,8 +1073,7 @@ namespace Gravata4W
                 }
                 try
                 {
-                    Action fim = () => Enviada(p, rel, vazia, erro, st);
-                    BeginInvoke(fim);
+                    BeginInvoke(new Action(() => Enviada(p, rel, vazia, erro, st)));
                 }
                 catch { }   // fechou a janela; os pendentes salvos resolvem depois
             });
@@ -1170,8 +1167,7 @@ namespace Gravata4W
                 }
                 try
                 {
-                    Action fim = () => Descartada(p, erro);
-                    BeginInvoke(fim);
+                    BeginInvoke(new Action(() => Descartada(p, erro)));
                 }
                 catch { }
             });
@@ -1302,11 +1298,10 @@ namespace Gravata4W
                 }
                 else
                 {
-                    int na = envio.NaFila;
                     if (envio.Aviso != null)
                     {
                         status.ForeColor = C.Aviso;
-                        status.Text = "Sem internet: a gravação continua aqui e sobe quando ela voltar (" + na + " pedaço(s) esperando).";
+                        status.Text = "Sem internet: a gravação continua aqui e sobe quando ela voltar (" + envio.NaFila + " pedaço(s) esperando).";
                     }
                     else { status.ForeColor = C.Tinta2; status.Text = "Gravando  ·  para concluir, clique no botão vermelho"; }
                     bandeja.Text = "Gravata4W  ·  gravando " + Hms(Interlocked.Read(ref motor.Quadros));
@@ -1325,8 +1320,7 @@ namespace Gravata4W
         void AjudaMicrofone()
         {
             // Information only; the device is changed in the list, not here.
-            string nome = motor.Nome0;
-            MessageBox.Show(this, "O Windows abriu o microfone “" + nome + "”, mas ele não manda som nenhum, nem o ruído da sala.\n\n"
+            MessageBox.Show(this, "O Windows abriu o microfone “" + motor.Nome0 + "”, mas ele não manda som nenhum, nem o ruído da sala.\n\n"
                 + "Se for um fone Bluetooth:\n"
                 + "•  Ele pode estar ligado também ao celular, que fica com o microfone. Desligue o Bluetooth do celular ou desconecte o fone dele.\n"
                 + "•  No Windows, abra Configurações › Bluetooth e dispositivos, clique em Desconectar no fone e depois em Conectar.\n"
@@ -1361,8 +1355,7 @@ namespace Gravata4W
                     try { exe = Atualizacao.Baixar(cfg, out v); } catch (Exception ex) { Programa.Anotar("atualização: " + ex.Message); }
                     try
                     {
-                        Action fim = () => { conferindo = false; if (exe != null) { novoExe = exe; novaVersao = v; } };
-                        BeginInvoke(fim);
+                        BeginInvoke(new Action(() => { conferindo = false; if (exe != null) { novoExe = exe; novaVersao = v; } }));
                     }
                     catch { }
                 });
