@@ -1214,7 +1214,7 @@ namespace Gravata4W
             catch { }
         }
 
-        static string Hms(long quadros)
+        internal static string Hms(long quadros)
         {
             // A quadro is a tenth of a second: 36610 quadros give 3661 s, shown as 01:01:01.
             long s = quadros / 10; return string.Format("{0:00}:{1:00}:{2:00}", s / 3600, s / 60 % 60, s % 60);

@@ -126,7 +126,7 @@ namespace Gravata4W
                 case "descartando": estado = "Descartando…"; break;
                 default: estado = string.IsNullOrEmpty(P.Msg) ? "Pendente" : P.Msg; break;
             }
-            string txt = Pendentes.Quando(P) + "  ·  " + TimeSpan.FromSeconds(P.Quadros / 10).ToString(@"hh\:mm\:ss") + "  ·  " + estado;
+            string txt = Pendentes.Quando(P) + "  ·  " + Janela.Hms(P.Quadros) + "  ·  " + estado;
             if (info.Text != txt) info.Text = txt;
             Color cor = string.IsNullOrEmpty(P.Msg) ? C.Tinta2 : C.Aviso;
             if (info.ForeColor != cor) info.ForeColor = cor;
