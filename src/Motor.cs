@@ -155,7 +155,7 @@ namespace Gravata4W
             {
                 if (!Gravando) return;
                 Gravando = false;
-                if (qPedaco > 0) fila.Add(new Pedaco { N = nPedaco++, Quadros = qPedaco, Dados = pedaco.ToArray() });
+                if (qPedaco > 0) Entregar();
                 try { copia?.Dispose(); } catch (Exception ex) { Programa.Anotar("cópia: " + ex.Message); }
                 copia = null;
                 fila.CompleteAdding();
@@ -221,13 +221,16 @@ namespace Gravata4W
                 catch (Exception ex) { Programa.Anotar("cópia: " + ex.Message); Parar(); return; }
                 pedaco.Write(q, 0, q.Length);
                 Interlocked.Increment(ref Quadros);
-                if (++qPedaco == PorPedaco)
-                {
-                    fila.Add(new Pedaco { N = nPedaco++, Quadros = qPedaco, Dados = pedaco.ToArray() });
-                    pedaco = new MemoryStream();
-                    qPedaco = 0;
-                }
+                if (++qPedaco == PorPedaco) Entregar();
             }
+        }
+
+        /// <summary>Hands the chunk filled so far to Envio and starts the next one.</summary>
+        void Entregar()
+        {
+            fila.Add(new Pedaco { N = nPedaco++, Quadros = qPedaco, Dados = pedaco.ToArray() });
+            pedaco = new MemoryStream();
+            qPedaco = 0;
         }
 
         static float Pico(float[] x)
