@@ -152,7 +152,7 @@ namespace Servidor
                 if (!estado.Codigos.TryGetValue(cod, out var c) || c.Usado || c.Vence < DateTime.UtcNow.Ticks)
                     throw new Erro(400, "Código inválido, vencido ou já usado. Gere outro no navegador.");
                 c.Usado = true;
-                string tk = BitConverter.ToString(Aleatorio(24)).Replace("-", "").ToLowerInvariant();
+                string tk = Hex(24);
                 estado.Tokens[tk] = c.Email;
                 Console.WriteLine("Pareado: " + c.Email + " em " + Texto(d, "maquina"));
                 return new Dictionary<string, object> { { "token", tk }, { "nome", estado.Contas[c.Email] }, { "email", c.Email } };
@@ -162,7 +162,7 @@ namespace Servidor
             if (acao == "desktop.php?eu") return new Dictionary<string, object> { { "nome", estado.Contas[email] }, { "email", email } };
             if (acao == "online.php?iniciar")
             {
-                string id = BitConverter.ToString(Aleatorio(8)).Replace("-", "").ToLowerInvariant();
+                string id = Hex(8);
                 estado.Gravacoes[id] = new Gravacao { Email = email, Titulo = Texto(d, "titulo") };
                 return new Dictionary<string, object> { { "id", id } };
             }
@@ -192,7 +192,7 @@ namespace Servidor
                         return new Dictionary<string, object> { { "rel", null }, { "vazia", true } };
                     }
                     g.Enviada = true;
-                    g.Rel = BitConverter.ToString(Aleatorio(5)).Replace("-", "").ToLowerInvariant();
+                    g.Rel = Hex(5);
                     g.GravadoEm = Texto(d, "gravado_em"); g.GravadoFim = Texto(d, "gravado_fim"); g.EnviadoEm = Texto(d, "enviado_em");
                     Console.WriteLine("Reunião " + g.Rel + ": " + (g.Titulo ?? "") + ", " + g.Pedacos.Values.Sum() / 10.0 + " s em " + wav);
                     return new Dictionary<string, object> { { "rel", g.Rel }, { "vazia", false } };
@@ -224,6 +224,8 @@ namespace Servidor
             using (var r = RandomNumberGenerator.Create()) r.GetBytes(b);
             return b;
         }
+
+        static string Hex(int n) { return BitConverter.ToString(Aleatorio(n)).Replace("-", "").ToLowerInvariant(); }
 
         void Guardar() { File.WriteAllText(Path.Combine(pasta, "estado.json"), json.Serialize(estado)); }
     }
